@@ -13,6 +13,11 @@ namespace LANTEBEX.CRM.Service {
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(Relationship))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(EntityCollection))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(EntityFilters))]
+    [System.Runtime.Serialization.KnownTypeAttribute(typeof(EntityMetadata))]
+    [System.Runtime.Serialization.KnownTypeAttribute(typeof(System.Collections.ObjectModel.ObservableCollection<EntityMetadata>))]
+    [System.Runtime.Serialization.KnownTypeAttribute(typeof(EntityReference))]
+    [System.Runtime.Serialization.KnownTypeAttribute(typeof(OptionSetValue))]
+    [System.Runtime.Serialization.KnownTypeAttribute(typeof(Money))]
     public sealed class KeyValuePair<TKey, TValue> {
         
         private TKey keyField;
@@ -56,10 +61,7 @@ namespace LANTEBEX.CRM {
     using LANTEBEX.CRM.Service;
     using System.Linq;
     using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Ink;
     using System.Windows.Input;
-    using System.Windows.Media.Animation;
     using System;
     using System.ComponentModel;
     using System.ServiceModel;
