@@ -103,7 +103,7 @@ namespace LANTEBEX.CRM {
         }
         
         internal static OrganizationServiceClient CreateService(Uri ServerUrl) {
-            Uri serviceUri = new Uri(ServerUrl.AbsoluteUri + "/XRMServices/2011/Organization.svc/web");
+            Uri serviceUri = new Uri(ServerUrl.AbsoluteUri.TrimEnd('/') + "/XRMServices/2011/Organization.svc/web");
             // HTTPS uses transport security. Any other scheme sends credentials over plain HTTP
             // with TransportCredentialOnly.
             BasicHttpBinding binding = new BasicHttpBinding(Uri.UriSchemeHttps == serviceUri.Scheme ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly);
