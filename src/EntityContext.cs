@@ -1088,9 +1088,8 @@ namespace LANTEBEX.CRM
         }
 
         /// <summary>
-        /// Appends every entity without removing existing entries. Calling it twice, or after
-        /// single-entity loads, leaves duplicates, which later make SingleOrDefault lookups by name
-        /// throw.
+        /// Each entity loaded replaces the cached entry of the same name, so that one entry exists
+        /// per entity, as the SingleOrDefault lookups by name require.
         /// </summary>
         public void RetrieveAllEntityMetadata(RequestCompleted ResponseCompleted, EntityFilters Filter, object ObjectState)
         {
@@ -1110,6 +1109,7 @@ namespace LANTEBEX.CRM
                 {
 
 
+                    Entities.RemoveAll(cached => cached.LogicalName == en.LogicalName);
                     Entities.Add(en);
 
                 }

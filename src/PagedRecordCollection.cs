@@ -57,6 +57,7 @@ namespace LANTEBEX.CRM
         {
             // Starts on the first page. Next is enabled because the total record count is not
             // known yet.
+            this.PageIndex = 1;
             this.CanGoPreviousPage = false;
             this.CanGoNextPage = true;
             _context = Context;
@@ -116,7 +117,9 @@ namespace LANTEBEX.CRM
                         record = rd.Record;
                     }
 
-                    recordList.Add(record);
+                    // A page fetched again holds records that recordList already has.
+                    if (!recordList.Contains(record))
+                        recordList.Add(record);
                     this.Add(record);
                     //change the record state from NEW to No change
                     _context.ChangeStateToUnChange(record);
@@ -228,14 +231,14 @@ namespace LANTEBEX.CRM
         {
             if (!IsPageChanging)
             {
+                PageIndex = pageIndex;
                 if (pageIndex == 1)
                 {
                     CanGoNextPage = true;
                     CanGoPreviousPage = false;
                 }
                 // Offset of the page's first record, counting pages from 1: page 3 at size 20
-                // skips 40. It reads the PageIndex property, not the pageIndex argument, so
-                // callers set PageIndex before calling.
+                // skips 40.
                 int skip = (PageIndex * PageSize) - PageSize;
                 // Pages are served from recordList only after every record has been fetched and
                 // the slice is non-empty. Otherwise the page is requested from the service and
@@ -308,7 +311,7 @@ namespace LANTEBEX.CRM
         {
             if (!IsPageChanging)
             {
-                PageIndex = query.PageInfo.Count - 1;
+                PageIndex = (int)Math.Ceiling((double)recordList.Count / (double)query.PageInfo.Count);
                 CanGoNextPage = false;
                 CanGoPreviousPage = true;
                 MoveToPage(PageIndex);

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using LANTEBEX.CRM.Service;
 using Xunit;
 
@@ -25,6 +26,25 @@ namespace LANTEBEX.CRM.Tests
                 Assert.Single(account.ManyToManyRelationships);
                 Assert.Empty(account.ManyToOneRelationships);
                 Assert.Equal(100, ((StringAttributeMetadata)service.Context.GetAttributeMetadata("account", "name")).MaxLength);
+            }
+        }
+
+        [Fact]
+        public void RetrieveAllEntityMetadataReplacesCachedEntries()
+        {
+            using (var service = new Service())
+            {
+                int responses = 0;
+                RequestCompleted counted = delegate(AsyncCompletedEventArgs e, object o) { Assert.Null(e.Error); responses++; };
+                service.Context.RetrieveEntityMetadata("account", counted);
+                service.Wait(() => responses == 1);
+                service.Context.RetrieveAllEntityMetadata(counted, EntityFilters.Attributes, null);
+                service.Wait(() => responses == 2);
+                service.Context.RetrieveEntityMetadata("account", counted);
+                service.Wait(() => responses == 3);
+
+                Assert.Equal(new[] { "contact", "account" }, EntityContext.Entities.Select(en => en.LogicalName));
+                Assert.NotNull(service.Context.GetEntityMetadata("account").OneToManyRelationships);
             }
         }
     }
