@@ -13,9 +13,7 @@ namespace LANTEBEX.CRM.Tests
         {
             using (var service = new Service())
             {
-                AsyncCompletedEventArgs response = null;
-                service.Context.RetrieveEntityMetadata("account", delegate(AsyncCompletedEventArgs e, object o) { response = e; });
-                service.Wait(() => response != null);
+                var response = service.Call(done => service.Context.RetrieveEntityMetadata("account", done));
 
                 Assert.Null(response.Error);
                 var account = service.Context.GetEntityMetadata("account");
@@ -26,6 +24,29 @@ namespace LANTEBEX.CRM.Tests
                 Assert.Single(account.ManyToManyRelationships);
                 Assert.Empty(account.ManyToOneRelationships);
                 Assert.Equal(100, ((StringAttributeMetadata)service.Context.GetAttributeMetadata("account", "name")).MaxLength);
+                Assert.Null(service.Context.GetAttributeMetadata("account", "nosuchattribute"));
+                Assert.Null(service.Context.GetEntityMetadata("contact"));
+            }
+        }
+
+        [Fact]
+        public void FilteredAndAllMetadataLoadOnlyWhatIsAskedAndHandBackTheState()
+        {
+            using (var service = new Service())
+            {
+                var response = service.Call(done => service.Context.RetrieveEntityMetadata("contact", done, EntityFilters.Attributes, "one"));
+                Assert.Null(response.Error);
+                Assert.Equal("one", service.State);
+                var contact = service.Context.GetEntityMetadata("contact");
+                Assert.Equal(3, contact.Attributes.Count);
+                Assert.Null(contact.ManyToOneRelationships);
+
+                response = service.Call(done => service.Context.RetrieveAllEntityMetadata(done, EntityFilters.Relationships, "all"));
+                Assert.Null(response.Error);
+                Assert.Equal("all", service.State);
+                Assert.Equal(new[] { "account", "contact" }, EntityContext.Entities.Select(en => en.LogicalName).OrderBy(n => n));
+                Assert.Null(service.Context.GetAttributeMetadata("contact", "lastname"));
+                Assert.Single(service.Context.GetEntityMetadata("contact").ManyToOneRelationships);
             }
         }
 
@@ -34,14 +55,9 @@ namespace LANTEBEX.CRM.Tests
         {
             using (var service = new Service())
             {
-                int responses = 0;
-                RequestCompleted counted = delegate(AsyncCompletedEventArgs e, object o) { Assert.Null(e.Error); responses++; };
-                service.Context.RetrieveEntityMetadata("account", counted);
-                service.Wait(() => responses == 1);
-                service.Context.RetrieveAllEntityMetadata(counted, EntityFilters.Attributes, null);
-                service.Wait(() => responses == 2);
-                service.Context.RetrieveEntityMetadata("account", counted);
-                service.Wait(() => responses == 3);
+                Assert.Null(service.Call(done => service.Context.RetrieveEntityMetadata("account", done)).Error);
+                Assert.Null(service.Call(done => service.Context.RetrieveAllEntityMetadata(done, EntityFilters.Attributes, null)).Error);
+                Assert.Null(service.Call(done => service.Context.RetrieveEntityMetadata("account", done)).Error);
 
                 Assert.Equal(new[] { "contact", "account" }, EntityContext.Entities.Select(en => en.LogicalName));
                 Assert.NotNull(service.Context.GetEntityMetadata("account").OneToManyRelationships);
