@@ -77,13 +77,14 @@ namespace Example
                 throw new TimeoutException("the service did not answer");
         }
 
-        static void Call(Action<RequestCompleted> Request)
+        static AsyncCompletedEventArgs Call(Action<RequestCompleted> Request)
         {
             AsyncCompletedEventArgs response = null;
             Request(delegate(AsyncCompletedEventArgs e, object o) { response = e; });
             Wait(() => response != null);
             if (response.Error != null)
                 throw response.Error;
+            return response;
         }
 
         static void SaveChanges(string What)
@@ -93,9 +94,7 @@ namespace Example
             Wait(() => responses != null);
             Console.WriteLine(What + " (" + responses.Keys.Count(e => e.Error == null) + " of " + responses.Count + " calls succeeded); the service holds:");
 
-            AsyncCompletedEventArgs response = null;
-            context.FetchData(new FetchExpression() { Query = "<fetch><entity name='account'/></fetch>" }, "account", null, delegate(AsyncCompletedEventArgs e, object o) { response = e; });
-            Wait(() => response != null);
+            var response = Call(done => context.FetchData(new FetchExpression() { Query = "<fetch><entity name='account'/></fetch>" }, "account", null, done));
             foreach (Entity en in ((EntityCollection)((ExecuteCompletedEventArgs)response).Result.Results[0].Value).Entities)
                 Console.WriteLine("  " + en.Id + " " + string.Join(", ", en.Attributes.Where(a => a.Value != null).Select(a => a.Key + "=" + a.Value)));
         }
