@@ -477,17 +477,16 @@ namespace LANTEBEX.CRM
             else if (attribute is PicklistAttributeMetadata)
             {
 
+                // A raw int is wrapped into an OptionSetValue, whether or not an old value exists.
+                if (e.NewValue is Int32)
+                {
+                    e.NewValue = new OptionSetValue() { Value = (int)e.NewValue };
+                }
+
                 if (e.NewValue != null && e.OldValue != null)
                 {
                     try
                     {
-
-                        // A raw int is wrapped into an OptionSetValue only when an old value
-                        // exists. With no old value, an int passes through unwrapped.
-                        if (e.NewValue is Int32)
-                        {
-                            e.NewValue = new OptionSetValue() { Value = (int)e.NewValue };
-                        }
 
                         if (((OptionSetValue)e.NewValue).Value == ((OptionSetValue)e.OldValue).Value)
                         { return; }
@@ -557,12 +556,12 @@ namespace LANTEBEX.CRM
             }
             else if (attribute is BooleanAttributeMetadata)
             {
-                // bool.Parse accepts "true" or "false" in any case. A null NewValue throws
-                // NullReferenceException here and falls into the catch, where it is not a string
-                // and so raises the true or false error. Unparseable strings become null.
+                // bool.Parse accepts "true" or "false" in any case. A null NewValue clears the
+                // field. Unparseable strings become null, and other types raise the true or false
+                // error.
                 try
                 {
-                    e.NewValue = bool.Parse(e.NewValue.ToString());
+                    e.NewValue = e.NewValue == null ? (bool?)null : bool.Parse(e.NewValue.ToString());
                 }
                 catch
                 {
@@ -788,11 +787,11 @@ namespace LANTEBEX.CRM
                     DateTime dt;
                     try
                     {
-                        // An unparseable text is left as the raw string rather than rejected. It
-                        // is then stored as-is, and the cast in the equality check below fails
-                        // silently.
+                        // An unparseable text is rejected, so only a DateTime is stored.
                         if (DateTime.TryParse(e.NewValue.ToString(), out dt))
                             e.NewValue = (DateTime.Parse(e.NewValue.ToString()));
+                        else
+                            throw new Exception("enter valid Date");
                     }
                     catch (Exception ex)
                     {
@@ -980,8 +979,8 @@ namespace LANTEBEX.CRM
         /// <summary>
         /// Fetches metadata in two sequential requests, first attributes and then relationships,
         /// and merges the relationship lists into the first result. Any cached entry for the entity
-        /// is replaced. Both responses are assumed to succeed; a failure surfaces as an exception
-        /// in the callback. A null EntityName returns at once and never calls ResponseCompleted, so
+        /// is replaced. A failed response is handed to ResponseCompleted as it is, and the cache is
+        /// left unchanged. A null EntityName returns at once and never calls ResponseCompleted, so
         /// a caller waiting on it never continues.
         /// </summary>
         public void RetrieveEntityMetadata(string EntityName, RequestCompleted ResponseCompleted)
@@ -1003,6 +1002,7 @@ namespace LANTEBEX.CRM
 
                 ExecuteRequest(request, null, delegate(AsyncCompletedEventArgs e, object o)
                 {
+                    if (e.Error != null) { ResponseCompleted(e, o); return; }
                     entityMetadata = (EntityMetadata)(((ExecuteCompletedEventArgs)e).Result.Results.GetItem<string, object>("EntityMetadata"));
                     // The same request object is reused with fresh parameters for the second call.
                     // The first call has already completed at this point.
@@ -1016,6 +1016,7 @@ namespace LANTEBEX.CRM
 
                     ExecuteRequest(request, null, delegate(AsyncCompletedEventArgs e1, object o1)
                     {
+                        if (e1.Error != null) { ResponseCompleted(e1, o1); return; }
                         entityMetadata.OneToManyRelationships = ((EntityMetadata)(((ExecuteCompletedEventArgs)e1).Result.Results.GetItem<string, object>("EntityMetadata"))).OneToManyRelationships;
                         entityMetadata.ManyToManyRelationships = ((EntityMetadata)(((ExecuteCompletedEventArgs)e1).Result.Results.GetItem<string, object>("EntityMetadata"))).ManyToManyRelationships;
                         entityMetadata.ManyToOneRelationships = ((EntityMetadata)(((ExecuteCompletedEventArgs)e1).Result.Results.GetItem<string, object>("EntityMetadata"))).ManyToOneRelationships;
@@ -1070,6 +1071,7 @@ namespace LANTEBEX.CRM
 
             ExecuteRequest(request, ObjectState, delegate(AsyncCompletedEventArgs e, object o)
             {
+                if (e.Error != null) { ResponseCompleted(e, o); return; }
                 var entityMetadata = (EntityMetadata)(((ExecuteCompletedEventArgs)e).Result.Results.GetItem<string, object>("EntityMetadata"));
 
                 if (Entities.Count(en => en.LogicalName == EntityName) == 0)
@@ -1103,6 +1105,7 @@ namespace LANTEBEX.CRM
 
             ExecuteRequest(request, ObjectState, delegate(AsyncCompletedEventArgs e, object o)
             {
+                if (e.Error != null) { ResponseCompleted(e, o); return; }
                 var entityMetadata = (ObservableCollection<EntityMetadata>)(((ExecuteCompletedEventArgs)e).Result.Results.GetItem<string, object>("EntityMetadata"));
 
                 foreach (var en in entityMetadata)
@@ -1174,10 +1177,10 @@ namespace LANTEBEX.CRM
                     {
 
 
-                        rec.Properties[onetomany.SchemaName] = new RecordCollection(this, onetomany.ReferencedEntity);
+                        rec.Properties[onetomany.SchemaName] = new RecordCollection(this, onetomany.ReferencingEntity);
                     }
                     else
-                        rec.Properties.Add(new System.Collections.Generic.KeyValuePair<string, object>(onetomany.SchemaName, new RecordCollection(this, onetomany.ReferencedEntity)));
+                        rec.Properties.Add(new System.Collections.Generic.KeyValuePair<string, object>(onetomany.SchemaName, new RecordCollection(this, onetomany.ReferencingEntity)));
 
                 }
 
@@ -1275,18 +1278,21 @@ namespace LANTEBEX.CRM
                         {
                             i--;
                             returnArgs.Add(e1, o1);
-                            if (ResponseCompleted != null && i == 0)
-                                ResponseCompleted(returnArgs);
                             // Failed calls still count toward completion but leave the descriptor
                             // state unchanged, so the next save retries them.
-                            if (e1.Error != null) return;
-                            // State is reset before the Id is assigned. ChangeStateToUnChange
-                            // clears the attributes, so the server-assigned Id is then copied onto
-                            // both the record and the entity.
-                            ChangeStateToUnChange((o1 as RecordDescriptor).Record);
-                            var obj = e1 as CreateCompletedEventArgs;
-                            (o1 as RecordDescriptor).Record.Id = obj.Result;
-                            (o1 as RecordDescriptor).Entity.Id = obj.Result;
+                            if (e1.Error == null)
+                            {
+                                // State is reset before the Id is assigned. ChangeStateToUnChange
+                                // clears the attributes, so the server-assigned Id is then copied
+                                // onto both the record and the entity.
+                                ChangeStateToUnChange((o1 as RecordDescriptor).Record);
+                                var obj = e1 as CreateCompletedEventArgs;
+                                (o1 as RecordDescriptor).Record.Id = obj.Result;
+                                (o1 as RecordDescriptor).Entity.Id = obj.Result;
+                            }
+                            // The caller's completion runs once every record has its new state.
+                            if (ResponseCompleted != null && i == 0)
+                                ResponseCompleted(returnArgs);
                         });
                     }
                     else if (rcrdDesc.RecordState == RecordState.Updated)
@@ -1301,10 +1307,10 @@ namespace LANTEBEX.CRM
                             {
                                 i--;
                                 returnArgs.Add(e1, o1);
+                                if (e1.Error == null)
+                                    ChangeStateToUnChange((o1 as RecordDescriptor).Record);
                                 if (ResponseCompleted != null && i == 0)
                                     ResponseCompleted(returnArgs);
-                                if (e1.Error != null) return;
-                                ChangeStateToUnChange((o1 as RecordDescriptor).Record);
                             });
                         }
                         exe.UpdateEntity(rcrdDesc.Entity, rcrdDesc, onresponseCompleted);
@@ -1318,13 +1324,13 @@ namespace LANTEBEX.CRM
                             {
                                 i--;
                                 returnArgs.Add(e1, o1);
-                                if (ResponseCompleted != null && i == 0)
-                                    ResponseCompleted(returnArgs);
-                                if (e1.Error != null) return;
                                 // Removes the descriptor from RecordDescriptors while the foreach
                                 // may still be running. This works only if callbacks arrive after
                                 // the loop ends.
-                                RecordDescriptors.Remove(o1 as RecordDescriptor);
+                                if (e1.Error == null)
+                                    RecordDescriptors.Remove(o1 as RecordDescriptor);
+                                if (ResponseCompleted != null && i == 0)
+                                    ResponseCompleted(returnArgs);
                             });
                         }
                         exe.DeleteEntity(rcrdDesc.Entity, rcrdDesc, ondeleteCompleted);
@@ -1363,30 +1369,30 @@ namespace LANTEBEX.CRM
             {
                 exe.CreateEntity(rd.Entity, rd, delegate(AsyncCompletedEventArgs e1, object o1)
                 {
+                    if (e1.Error == null)
+                    {
+                        ChangeStateToUnChange((o1 as RecordDescriptor).Record);
+                        var obj = e1 as CreateCompletedEventArgs;
+                        rd.Record.Id = obj.Result;
+                        rd.Entity.Id = obj.Result;
+                    }
                     if (ResponseCompleted != null) ResponseCompleted(e1, objectState);
-                    if (e1.Error != null) return;
-                    ChangeStateToUnChange((o1 as RecordDescriptor).Record);
-                    var obj = e1 as CreateCompletedEventArgs;
-                    rd.Record.Id = obj.Result;
-                    rd.Entity.Id = obj.Result;
                 });
             }
             else if (rd.RecordState == RecordState.Updated)
             {
                 exe.UpdateEntity(rd.Entity, rd, delegate(AsyncCompletedEventArgs e1, object o1)
                 {
+                    if (e1.Error == null) ChangeStateToUnChange((o1 as RecordDescriptor).Record);
                     if (ResponseCompleted != null) ResponseCompleted(e1, objectState);
-                    if (e1.Error != null) return;
-                    ChangeStateToUnChange((o1 as RecordDescriptor).Record);
                 });
             }
             else if (rd.RecordState == RecordState.Deleted)
             {
                 exe.DeleteEntity(rd.Entity, rd, delegate(AsyncCompletedEventArgs e1, object o1)
                 {
+                    if (e1.Error == null) RecordDescriptors.Remove(o1 as RecordDescriptor);
                     if (ResponseCompleted != null) ResponseCompleted(e1, objectState);
-                    if (e1.Error != null) return;
-                    RecordDescriptors.Remove(o1 as RecordDescriptor);
                 });
             }
         }

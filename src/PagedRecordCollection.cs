@@ -43,6 +43,7 @@ namespace LANTEBEX.CRM
         {
             foreach (Record r in Records)
                 this.Add(r);
+            recordList = new List<Record>(this);
             _context = Context;
             _context.TrackCollection(this);
         }
@@ -85,11 +86,12 @@ namespace LANTEBEX.CRM
         /// </summary>
         internal virtual void LoadAsyncCompleted(System.ComponentModel.AsyncCompletedEventArgs e, object ObjectState)
         {
-            // This is set first so paging stays allowed when the response holds no entity
-            // collection. Otherwise it is overwritten with MoreRecords.
+            // Paging stays allowed: pages come from the service while more records follow, and
+            // from recordList once every record has arrived. A failed request leaves the page as
+            // it was, and LoadCompleted hands its error on.
             this.CanChangePage = true;
-            OrganizationResponse response = (e as ExecuteCompletedEventArgs).Result;
-            if (response.Results != null && response.Results[0].Value is EntityCollection)
+            OrganizationResponse response = e.Error == null ? (e as ExecuteCompletedEventArgs).Result : null;
+            if (response != null && response.Results != null && response.Results[0].Value is EntityCollection)
             {
                 EntityCollection recordResults = response.Results[0].Value as EntityCollection;
 
@@ -99,7 +101,6 @@ namespace LANTEBEX.CRM
                 // MoreRecords false means the service has nothing beyond this page, which turns on
                 // local paging.
                 this.gotAllRecords = !recordResults.MoreRecords;
-                this.CanChangePage = recordResults.MoreRecords;
                 foreach (Entity en in recordResults.Entities)
                 {
 
@@ -139,7 +140,7 @@ namespace LANTEBEX.CRM
             }
             if (LoadCompleted != null)
             {
-                LoadCompleted(this, new EventArgs());
+                LoadCompleted(this, e);
             }
 
         }

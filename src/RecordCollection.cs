@@ -27,21 +27,25 @@ namespace LANTEBEX.CRM
 
         /// <summary>
         /// Fills the collection with the query's records, reusing tracked ones, and leaves them
-        /// UnChanged.
+        /// UnChanged. A failed request leaves the collection as it was, and LoadCompleted hands
+        /// its error on.
         /// </summary>
         void LoadAsyncCompleted(AsyncCompletedEventArgs e, object ObjectState)
         {
-            OrganizationResponse response = (e as ExecuteCompletedEventArgs).Result;
-            this.Clear();
-            foreach (Entity en in (response.Results[0].Value as EntityCollection).Entities)
+            if (e.Error == null)
             {
-                Record record = _context.ConvertEntityToRecord(en);
-                this.Add(record);
-                _context.ChangeStateToUnChange(record);
+                OrganizationResponse response = (e as ExecuteCompletedEventArgs).Result;
+                this.Clear();
+                foreach (Entity en in (response.Results[0].Value as EntityCollection).Entities)
+                {
+                    Record record = _context.ConvertEntityToRecord(en);
+                    this.Add(record);
+                    _context.ChangeStateToUnChange(record);
+                }
             }
 
             if (LoadCompleted != null)
-                LoadCompleted(this, new EventArgs());
+                LoadCompleted(this, e);
         }
 
         public event EventHandler LoadCompleted;

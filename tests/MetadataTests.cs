@@ -47,6 +47,8 @@ namespace LANTEBEX.CRM.Tests
                 Assert.Equal(new[] { "account", "contact" }, EntityContext.Entities.Select(en => en.LogicalName).OrderBy(n => n));
                 Assert.Null(service.Context.GetAttributeMetadata("contact", "lastname"));
                 Assert.Single(service.Context.GetEntityMetadata("contact").ManyToOneRelationships);
+
+                Assert.NotNull(service.Call(done => service.Context.RetrieveEntityMetadata("nosuchentity", done, EntityFilters.Attributes, null)).Error);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using LANTEBEX.CRM.Service;
 using Xunit;
@@ -58,6 +59,7 @@ namespace LANTEBEX.CRM.Tests
                 FromService(() => contacts.MoveToNextPage());
                 Assert.Equal("r5", Page());
                 Assert.True(contacts.gotAllRecords);
+                Assert.True(contacts.CanChangePage);
                 Assert.False(contacts.CanGoNextPage);
                 Assert.True(contacts.CanGoPreviousPage);
                 Assert.False(contacts.MoveToNextPage());
@@ -95,6 +97,34 @@ namespace LANTEBEX.CRM.Tests
                 Assert.Equal(3, contacts.PageIndex);
                 Assert.False(contacts.CanGoNextPage);
             }
+        }
+
+        [Fact]
+        public void AFailedLoadHandsItsErrorToLoadCompleted()
+        {
+            using (service = new Service())
+            {
+                var missing = new PagedRecordCollection(service.Context, "nosuchentity") { PageSize = 2 };
+                AsyncCompletedEventArgs completed = null;
+                missing.LoadCompleted += delegate(object sender, EventArgs e) { completed = (AsyncCompletedEventArgs)e; };
+                missing.LoadAsync(new QueryExpression() { EntityName = "nosuchentity", PageInfo = new PagingInfo() });
+                service.Wait(() => completed != null);
+
+                Assert.NotNull(completed.Error);
+                Assert.Empty(missing);
+            }
+        }
+
+        [Fact]
+        public void RecordsGivenToTheCollectionArePagedByTheTypedEnumerator()
+        {
+            var records = new[] { new Record(), new Record() };
+            var given = new PagedRecordCollection(new EntityContext(new Uri("http://localhost")), records) { PageSize = 1, PageIndex = 2 };
+
+            var page = given.GetEnumerator();
+            Assert.True(page.MoveNext());
+            Assert.Same(records[1], page.Current);
+            Assert.False(page.MoveNext());
         }
     }
 }

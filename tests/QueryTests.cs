@@ -47,6 +47,10 @@ namespace LANTEBEX.CRM.Tests
                 Assert.Equal(new[] { "c1", "c2" }, Names(response, "lastname"));
                 Assert.Equal("fetch", service.State);
                 Assert.NotNull(service.Context.GetEntityMetadata("contact"));
+
+                // The metadata request fails first; the query is still sent and answers the callback.
+                response = service.Call(done => service.Context.FetchData(new FetchExpression() { Query = "<fetch><entity name='nosuchentity'/></fetch>" }, "nosuchentity", null, done));
+                Assert.IsAssignableFrom<FaultException>(response.Error);
             }
         }
 

@@ -17,7 +17,12 @@ namespace LANTEBEX.CRM.Tests
         static Dictionary<AsyncCompletedEventArgs, object> SaveChanges(Service Service)
         {
             Dictionary<AsyncCompletedEventArgs, object> responses = null;
-            Service.Context.SaveChanges(delegate(Dictionary<AsyncCompletedEventArgs, object> r) { responses = r; });
+            // When the callback runs, each record saved is UnChanged, or no longer tracked if deleted.
+            Service.Context.SaveChanges(delegate(Dictionary<AsyncCompletedEventArgs, object> r)
+            {
+                responses = r;
+                Assert.All(r.Where(p => p.Key.Error == null), p => Assert.DoesNotContain(Service.Context.RecordDescriptors, d => d == p.Value && d.RecordState != RecordState.UnChanged));
+            });
             Service.Wait(() => responses != null);
             return responses;
         }
@@ -124,6 +129,11 @@ namespace LANTEBEX.CRM.Tests
                 Assert.Equal(RecordState.UnChanged, Descriptor(service, first).RecordState);
                 Assert.Equal(RecordState.Updated, Descriptor(service, missing).RecordState);
                 Assert.Equal("missing", Descriptor(service, missing).Entity["name"]);
+
+                // A create as the only pending call.
+                service.Context.ChangeStateToUnChange(missing);
+                service.Context.AddRecord(service.Context.GetNewRecord("account"));
+                SaveChanges(service);
             }
         }
 
@@ -139,11 +149,12 @@ namespace LANTEBEX.CRM.Tests
                 var other = service.Context.GetNewRecord("account");
                 service.Context.AddRecord(other);
 
-                var response = service.Call(done => service.Context.SaveRecord(account, "mine", done));
+                Guid seen = Guid.Empty;
+                var response = service.Call(done => service.Context.SaveRecord(account, "mine", delegate(AsyncCompletedEventArgs e, object o) { seen = account.Id; done(e, o); }));
 
                 Assert.Null(response.Error);
                 Assert.Equal("mine", service.State);
-                Assert.Equal(account.Id, Assert.Single(service.Held("account")).Id);
+                Assert.Equal(seen, Assert.Single(service.Held("account")).Id);
                 Assert.Equal(RecordState.UnChanged, Descriptor(service, account).RecordState);
                 Assert.Equal(RecordState.Added, Descriptor(service, other).RecordState);
             }
@@ -169,6 +180,7 @@ namespace LANTEBEX.CRM.Tests
                 SaveChanges(service);
 
                 Assert.Equal(new[] { "c2", "c3" }, Held(service, "contact", "lastname"));
+                Assert.Empty(service.Load(new RecordCollection(service.Context, "nosuchentity"), "nosuchentity"));
             }
         }
     }

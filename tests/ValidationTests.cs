@@ -110,6 +110,7 @@ namespace LANTEBEX.CRM.Tests
             Rejects(record, "donotemail", 5, "Value should be either true or false");
             record["lastusedincampaign"] = "2020-01-02";
             Assert.Equal(new DateTime(2020, 1, 2), record["lastusedincampaign"]);
+            Rejects(record, "lastusedincampaign", "not a date", "enter valid Date");
             var contact = new EntityReference() { Id = Guid.NewGuid(), LogicalName = "contact" };
             record["primarycontactid"] = contact;
             Assert.Same(contact, record["primarycontactid"]);
@@ -117,6 +118,9 @@ namespace LANTEBEX.CRM.Tests
             record["industrycode"] = new OptionSetValue() { Value = 1 };
             record["industrycode"] = 3;
             Assert.Equal(3, ((OptionSetValue)record["industrycode"]).Value);
+            record["industrycode"] = null;
+            record["industrycode"] = 4;
+            Assert.Equal(4, ((OptionSetValue)record["industrycode"]).Value);
         }
     }
 }

@@ -131,6 +131,9 @@ namespace LANTEBEX.CRM.Service {
         public string ReferencedEntity { get ; set ; }
         
         [DataMember]
+        public string ReferencingEntity { get ; set ; }
+        
+        [DataMember]
         public string SchemaName { get ; set ; }
     }
     
