@@ -247,11 +247,11 @@ namespace LANTEBEX.CRM
 
                 entity.Attributes = new AttributeCollection();
                 var entityMetadata = Entities.FirstOrDefault(en => en.LogicalName == record.EntityName);
-                foreach (var rec in record.Properties)
+                foreach (var property in record.Properties)
                 {
-                    var attribute = entityMetadata.Attributes.FirstOrDefault(a => a.LogicalName == rec.Key);
-                    if (attribute != null && rec.Value != null)
-                        entity.Attributes.Add(new KeyValuePair<string, object>(rec.Key, rec.Value));
+                    var attribute = entityMetadata.Attributes.FirstOrDefault(a => a.LogicalName == property.Key);
+                    if (attribute != null && property.Value != null)
+                        entity.Attributes.Add(new KeyValuePair<string, object>(property.Key, property.Value));
 
                 }
 
@@ -293,11 +293,11 @@ namespace LANTEBEX.CRM
                 entity.Attributes = new AttributeCollection();
 
                 var entityMetadata = Entities.FirstOrDefault(en => en.LogicalName == rec.EntityName);
-                foreach (var record in rec.Properties)
+                foreach (var property in rec.Properties)
                 {
-                    var attribute = entityMetadata.Attributes.FirstOrDefault(a => a.LogicalName == record.Key);
+                    var attribute = entityMetadata.Attributes.FirstOrDefault(a => a.LogicalName == property.Key);
                     if (attribute != null)
-                        entity.Attributes.Add(new KeyValuePair<string, object>(record.Key, record.Value));
+                        entity.Attributes.Add(new KeyValuePair<string, object>(property.Key, property.Value));
                 }
 
 
@@ -845,26 +845,26 @@ namespace LANTEBEX.CRM
 
             // Reached only when the value really changed. Untracked records (for example from
             // GetNewRecord with validation on) are validated but never queued for save.
-            var rec = RecordDescriptors.FirstOrDefault(a => a.Record == record);
+            var rd = RecordDescriptors.FirstOrDefault(a => a.Record == record);
 
-            if (rec != null)
+            if (rd != null)
             {
-                if (rec.Entity.Attributes.ContainsKey(e.PropertyName))
+                if (rd.Entity.Attributes.ContainsKey(e.PropertyName))
                 {
 
-                    rec.Entity[e.PropertyName] = e.NewValue;
+                    rd.Entity[e.PropertyName] = e.NewValue;
 
 
                 }
                 else
                 {
-                    rec.Entity.Attributes.Add(new KeyValuePair<string, object>(e.PropertyName, e.NewValue));
+                    rd.Entity.Attributes.Add(new KeyValuePair<string, object>(e.PropertyName, e.NewValue));
                 }
 
                 // Added and Deleted states are kept, so editing a new record still leads to a
                 // create.
-                if (rec.RecordState == RecordState.UnChanged)
-                    rec.RecordState = RecordState.Updated;
+                if (rd.RecordState == RecordState.UnChanged)
+                    rd.RecordState = RecordState.Updated;
 
                 // Set only on a real change, so the record raises its changed notification just
                 // when a value moved.
@@ -1185,16 +1185,16 @@ namespace LANTEBEX.CRM
                 }
 
             if (entityMetadata.ManyToOneRelationships != null)
-                foreach (var onetomany in entityMetadata.ManyToOneRelationships)
+                foreach (var manytoone in entityMetadata.ManyToOneRelationships)
                 {
-                    if (rec.Properties.ContainsKey(onetomany.SchemaName))
+                    if (rec.Properties.ContainsKey(manytoone.SchemaName))
                     {
 
 
-                        rec.Properties[onetomany.SchemaName] = new RecordCollection(this, onetomany.ReferencedEntity);
+                        rec.Properties[manytoone.SchemaName] = new RecordCollection(this, manytoone.ReferencedEntity);
                     }
                     else
-                        rec.Properties.Add(new System.Collections.Generic.KeyValuePair<string, object>(onetomany.SchemaName, new RecordCollection(this, onetomany.ReferencedEntity)));
+                        rec.Properties.Add(new System.Collections.Generic.KeyValuePair<string, object>(manytoone.SchemaName, new RecordCollection(this, manytoone.ReferencedEntity)));
 
                 }
 
@@ -1229,9 +1229,9 @@ namespace LANTEBEX.CRM
             }
             if (entityMetadata.ManyToOneRelationships != null)
             {
-                foreach (var onetomany in entityMetadata.ManyToOneRelationships)
+                foreach (var manytoone in entityMetadata.ManyToOneRelationships)
                 {
-                    rec.Properties.Add(new System.Collections.Generic.KeyValuePair<string, object>(onetomany.SchemaName, new RecordCollection(this, onetomany.ReferencedEntity)));
+                    rec.Properties.Add(new System.Collections.Generic.KeyValuePair<string, object>(manytoone.SchemaName, new RecordCollection(this, manytoone.ReferencedEntity)));
 
                 }
 
@@ -1246,9 +1246,9 @@ namespace LANTEBEX.CRM
 
         /// <summary>
         /// Sends one server call per changed descriptor and invokes ResponseCompleted once, after
-        /// the counter i returns to zero, with every response keyed by its event args. If nothing
+        /// the pending count returns to zero, with every response keyed by its event args. If nothing
         /// changed, the callback never fires. Callbacks are assumed to run after this loop
-        /// finishes. If one completed synchronously, i could reach zero early and the callback
+        /// finishes. If one completed synchronously, pending could reach zero early and the callback
         /// would fire more than once.
         /// </summary>
         public void SaveChanges(SaveChangesCompleted ResponseCompleted = null)
@@ -1257,10 +1257,10 @@ namespace LANTEBEX.CRM
             {
 
 
-                RequestCompleted onresponseCompleted = null;
+                RequestCompleted onupdateCompleted = null;
                 RequestCompleted ondeleteCompleted = null;
 
-                int i = 0;
+                int pending = 0;
                 Dictionary<AsyncCompletedEventArgs, object> returnArgs = new Dictionary<AsyncCompletedEventArgs, object>();
                 foreach (var rcrdDesc in RecordDescriptors)
                 {
@@ -1273,10 +1273,10 @@ namespace LANTEBEX.CRM
                     }
                     else if (rcrdDesc.RecordState == RecordState.Added)
                     {
-                        i++;
+                        pending++;
                         exe.CreateEntity(rcrdDesc.Entity, rcrdDesc, delegate(AsyncCompletedEventArgs e1, object o1)
                         {
-                            i--;
+                            pending--;
                             returnArgs.Add(e1, o1);
                             // Failed calls still count toward completion but leave the descriptor
                             // state unchanged, so the next save retries them.
@@ -1291,45 +1291,45 @@ namespace LANTEBEX.CRM
                                 (o1 as RecordDescriptor).Entity.Id = obj.Result;
                             }
                             // The caller's completion runs once every record has its new state.
-                            if (ResponseCompleted != null && i == 0)
+                            if (ResponseCompleted != null && pending == 0)
                                 ResponseCompleted(returnArgs);
                         });
                     }
                     else if (rcrdDesc.RecordState == RecordState.Updated)
                     {
-                        i++;
+                        pending++;
 
                         // One delegate is shared by all updates. The descriptor it acts on arrives
                         // through the state argument o1, not from the loop variable.
-                        if (onresponseCompleted == null)
+                        if (onupdateCompleted == null)
                         {
-                            onresponseCompleted = new RequestCompleted(delegate(AsyncCompletedEventArgs e1, object o1)
+                            onupdateCompleted = new RequestCompleted(delegate(AsyncCompletedEventArgs e1, object o1)
                             {
-                                i--;
+                                pending--;
                                 returnArgs.Add(e1, o1);
                                 if (e1.Error == null)
                                     ChangeStateToUnChange((o1 as RecordDescriptor).Record);
-                                if (ResponseCompleted != null && i == 0)
+                                if (ResponseCompleted != null && pending == 0)
                                     ResponseCompleted(returnArgs);
                             });
                         }
-                        exe.UpdateEntity(rcrdDesc.Entity, rcrdDesc, onresponseCompleted);
+                        exe.UpdateEntity(rcrdDesc.Entity, rcrdDesc, onupdateCompleted);
                     }
                     else if (rcrdDesc.RecordState == RecordState.Deleted)
                     {
-                        i++;
+                        pending++;
                         if (ondeleteCompleted == null)
                         {
                             ondeleteCompleted = new RequestCompleted(delegate(AsyncCompletedEventArgs e1, object o1)
                             {
-                                i--;
+                                pending--;
                                 returnArgs.Add(e1, o1);
                                 // Removes the descriptor from RecordDescriptors while the foreach
                                 // may still be running. This works only if callbacks arrive after
                                 // the loop ends.
                                 if (e1.Error == null)
                                     RecordDescriptors.Remove(o1 as RecordDescriptor);
-                                if (ResponseCompleted != null && i == 0)
+                                if (ResponseCompleted != null && pending == 0)
                                     ResponseCompleted(returnArgs);
                             });
                         }
@@ -1407,13 +1407,13 @@ namespace LANTEBEX.CRM
         /// </summary>
         public void ChangeStateToUnChange(Record record)
         {
-            var rec = RecordDescriptors.SingleOrDefault(r => r.Record == record);
-            if (rec == null)
+            var rd = RecordDescriptors.SingleOrDefault(r => r.Record == record);
+            if (rd == null)
                 return;
 
-            rec.RecordState = RecordState.UnChanged;
+            rd.RecordState = RecordState.UnChanged;
 
-            rec.Entity.Attributes.Clear();
+            rd.Entity.Attributes.Clear();
 
 
 
