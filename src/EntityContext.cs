@@ -217,14 +217,12 @@ namespace LANTEBEX.CRM
         {
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
-                var rec = e.NewItems[0] as Record;
-                AddRecord(rec);
+                AddRecord(e.NewItems[0] as Record);
 
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
             {
-                var rec = e.OldItems[0] as Record;
-                DeleteRecord(rec);
+                DeleteRecord(e.OldItems[0] as Record);
             }
         }
 
@@ -693,7 +691,7 @@ namespace LANTEBEX.CRM
 
                     // Nullable Min and Max are read with .Value, which throws
                     // InvalidOperationException when metadata leaves either one unset.
-                    if (val <= (double)att.MaxValue.Value && val >= (double)att.MinValue.Value)
+                    if (val <= att.MaxValue.Value && val >= att.MinValue.Value)
                     {
                         e.NewValue = val;
                     }
@@ -747,7 +745,7 @@ namespace LANTEBEX.CRM
                     // Money metadata bounds are doubles, converted to decimal for the comparison.
                     // An unset bound throws as with double. The value is always rewrapped as a new
                     // Money so that the stored object is not shared with the caller.
-                    if (val <= (decimal)(double)att.MaxValue.Value && val >= (decimal)(double)att.MinValue.Value)
+                    if (val <= (decimal)att.MaxValue.Value && val >= (decimal)att.MinValue.Value)
                     {
                         e.NewValue = new Money { Value = val };
                     }
@@ -781,7 +779,6 @@ namespace LANTEBEX.CRM
 
             else if (attribute is DateTimeAttributeMetadata)
             {
-                var att = attribute as DateTimeAttributeMetadata;
                 if (e.NewValue != null && e.NewValue != (object)"")
                 {
                     DateTime dt;
@@ -789,7 +786,7 @@ namespace LANTEBEX.CRM
                     {
                         // An unparseable text is rejected, so only a DateTime is stored.
                         if (DateTime.TryParse(e.NewValue.ToString(), out dt))
-                            e.NewValue = (DateTime.Parse(e.NewValue.ToString()));
+                            e.NewValue = DateTime.Parse(e.NewValue.ToString());
                         else
                             throw new Exception("enter valid Date");
                     }
@@ -820,7 +817,6 @@ namespace LANTEBEX.CRM
             }
             else if (attribute is LookupAttributeMetadata)
             {
-                var att = attribute as LookupAttributeMetadata;
                 // Only EntityReference or null is accepted. Equal Ids count as unchanged even when
                 // the target entity name differs.
                 if (!(e.NewValue is EntityReference) && e.NewValue != null)
@@ -1441,8 +1437,7 @@ namespace LANTEBEX.CRM
         {
             if (Entities.Count(e => e.LogicalName == EntityName) != 0)
             {
-                EntityMetadata emd = Entities.First(e => e.LogicalName == EntityName);
-                return emd;
+                return Entities.First(e => e.LogicalName == EntityName);
 
             }
             return null;

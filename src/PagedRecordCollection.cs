@@ -134,7 +134,7 @@ namespace LANTEBEX.CRM
 
             // Page size 20 with 45 records gives Math.Ceiling(2.25) = 3, so once every record is
             // fetched, page 3 is the last page and next is turned off.
-            if (gotAllRecords && PageIndex == Math.Ceiling((double)recordList.Count / (double)query.PageInfo.Count))
+            if (gotAllRecords && PageIndex == Math.Ceiling((double)recordList.Count / query.PageInfo.Count))
             {
                 CanGoNextPage = false;
             }
@@ -203,7 +203,7 @@ namespace LANTEBEX.CRM
             {
                 // This is the same last-page test used after a load. Without a known total, this
                 // is the only way to stop moving forward.
-                if (gotAllRecords && PageIndex == Math.Ceiling((double)recordList.Count / (double)query.PageInfo.Count))
+                if (gotAllRecords && PageIndex == Math.Ceiling((double)recordList.Count / query.PageInfo.Count))
                 {
                     CanGoNextPage = false;
                     CanGoPreviousPage = true;
@@ -252,7 +252,7 @@ namespace LANTEBEX.CRM
                         this.Add(r);
                     }
 
-                    if (PageIndex == Math.Ceiling((double)recordList.Count / (double)query.PageInfo.Count))
+                    if (PageIndex == Math.Ceiling((double)recordList.Count / query.PageInfo.Count))
                     {
                         CanGoNextPage = false;
                         CanGoPreviousPage = true;
@@ -312,7 +312,7 @@ namespace LANTEBEX.CRM
         {
             if (!IsPageChanging)
             {
-                PageIndex = (int)Math.Ceiling((double)recordList.Count / (double)query.PageInfo.Count);
+                PageIndex = (int)Math.Ceiling((double)recordList.Count / query.PageInfo.Count);
                 CanGoNextPage = false;
                 CanGoPreviousPage = true;
                 MoveToPage(PageIndex);
