@@ -68,7 +68,7 @@ namespace LANTEBEX.CRM
 
         #endregion
 
-        #region RetrievEntity
+        #region LoadAsync
 
         public void LoadAsync(QueryExpression Query)
         {
